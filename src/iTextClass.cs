@@ -84,11 +84,10 @@ namespace DeskTAD
                         // and finishes writing the signed PDF into the memory stream.
                         buffer = address.ToArray();
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is CryptographicException))
                     {
-                        // Rethrowing with only the message drops the inner exception type, so the
-                        // CryptographicException handler below never sees errors raised inside
-                        // this block.
+                        // A CryptographicException goes on to the handler below; any other error
+                        // is rethrown with its message.
                         throw new Exception(ex.Message);
                     }
                     finally
@@ -155,7 +154,7 @@ namespace DeskTAD
                         MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
                         buffer = address.ToArray();
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is CryptographicException))
                     {
                         throw new Exception(ex.Message);
                     }
