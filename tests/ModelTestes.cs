@@ -42,6 +42,9 @@ namespace DeskTAD.Tests
             Assert.Equal(new object[] { id, "33333333000133", "2026/010", "Contrato" },
                 new object[] { pendente.PDP_ID, pendente.EMP_CNPJ, pendente.PRC_NUMERO, pendente.PDP_DESCRICAO });
             Assert.Equal(documento, pendente.PDP_DOCUMENTO);
+            // With no id set, all the company's pending documents.
+            Assert.Equal(new[] { "Contrato", "Aditivo" }, new PDP_ADO(banco.Servidor, Banco.Usuario, Banco.Senha)
+                .selProcesso(new PDP { EMP_CNPJ = "33333333000133" }).Select(p => p.PDP_DESCRICAO));
         }
 
         [Fact]

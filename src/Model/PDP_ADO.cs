@@ -17,7 +17,7 @@ namespace DeskTAD.Model
 
         /// <summary>
         /// Returns the pending documents for the given company tax number, narrowed to one PDP_ID
-        /// when that filter applies. Returns an empty list when nothing matches.
+        /// when one is set. Returns an empty list when nothing matches.
         /// </summary>
         public List<PDP> selProcesso(PDP anexo)
         {
@@ -29,7 +29,7 @@ namespace DeskTAD.Model
 
                 // This flag drives both the extra WHERE clause and the matching parameter, so the
                 // SQL text and its parameters stay in step.
-                bool filtraId = !anexo.PDP_ID.Equals("");
+                bool filtraId = !anexo.PDP_ID.Equals(0);
                 if (filtraId)
                 {
                     query.Append(" AND PDP_ID = @pdp_id; ");
@@ -74,7 +74,7 @@ namespace DeskTAD.Model
         /// </summary>
         public void delete(int doc)
         {
-            if (doc.ToString().Equals(""))
+            if (doc.Equals(0))
             {
                 throw new Exception("Campos obrigatórios não informados!");
             }
