@@ -227,8 +227,8 @@ namespace DeskTAD
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message, 1);
-                        // The FileStream is still open at this point because the finally block
-                        // runs afterwards.
+                        // The FileStream is closed first, as the file can't be deleted while it is open.
+                        address.Close();
                         File.Delete(outPdfFile);
                     }
                     finally
@@ -246,6 +246,8 @@ namespace DeskTAD
                     throw new Exception("Dados não puderam ser escritos com o certificado selecionado.");
                 }
             }
+
+            store.Close();
         }
     }
 }
