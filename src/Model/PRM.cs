@@ -32,7 +32,7 @@ namespace DeskTAD.Model
         /// </summary>
         public void insert(PRM mov)
         {
-            if (mov.EMP_CNPJ.Equals("") || mov.PRC_ID.Equals("") || mov.PRC_NUMERO.Equals(""))
+            if (mov.EMP_CNPJ.Equals("") || mov.PRC_ID.Equals(0) || mov.PRC_NUMERO.Equals(""))
             {
                 throw new Exception("Campos obrigatórios não informados! (PRM_CLASS)");
             }
@@ -55,8 +55,8 @@ namespace DeskTAD.Model
                     cmd.Parameters.Add("@PRC_ID", SqlDbType.Int).Value = mov.PRC_ID;
                     cmd.Parameters.Add("@PRC_NUMERO", SqlDbType.VarChar).Value = mov.PRC_NUMERO;
                     cmd.Parameters.Add("@PRS_CODIGO", SqlDbType.VarChar).Value = "08";
-                    cmd.Parameters.Add("@PRM_DESCRICAO", SqlDbType.VarChar).Value = mov.PRM_DESCRICAO;
-                    cmd.Parameters.Add("@USU_CODIGO", SqlDbType.VarChar).Value = mov.USU_CODIGO;
+                    cmd.Parameters.Add("@PRM_DESCRICAO", SqlDbType.VarChar).Value = (object)mov.PRM_DESCRICAO ?? DBNull.Value;
+                    cmd.Parameters.Add("@USU_CODIGO", SqlDbType.VarChar).Value = (object)mov.USU_CODIGO ?? DBNull.Value;
                     conexao.Open();
 
                     cmd.ExecuteNonQuery();
