@@ -69,8 +69,8 @@ namespace DeskTAD.Model
             return retorno;
         }
         /// <summary>
-        /// Removes one pending document by id. An id with no row affects nothing and raises no
-        /// error here.
+        /// Removes one pending document by id; an id that is not set (0) is refused. Any other id
+        /// with no row affects nothing and raises no error here.
         /// </summary>
         public void delete(int doc)
         {
