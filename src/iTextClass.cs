@@ -46,7 +46,7 @@ namespace DeskTAD
                     // might use FileStream to write the output to a file...
                     MemoryStream address = new MemoryStream();
 
-                    // CreateSignature - versão antiga da biblioteca iSharpText
+                    // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
                     PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
 
@@ -128,7 +128,7 @@ namespace DeskTAD
                     // might use FileStream to write the output to a file...
                     MemoryStream address = new MemoryStream();
 
-                    // CreateSignature - versão antiga da biblioteca iSharpText
+                    // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
                     PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
 
@@ -199,7 +199,7 @@ namespace DeskTAD
                     // chosen each pass overwrites the previous output.
                     FileStream address = new FileStream(outPdfFile, FileMode.Create);
 
-                    // CreateSignature - versão antiga da biblioteca iSharpText
+                    // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
                     PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
 
