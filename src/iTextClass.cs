@@ -44,11 +44,11 @@ namespace DeskTAD
                     // The '\0' argument to CreateSignature keeps the original PDF version header.
                     PdfReader reader = new PdfReader(originalFile);
                     // might use FileStream to write the output to a file...
-                    MemoryStream address = new MemoryStream();
+                    MemoryStream output = new MemoryStream();
 
                     // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
-                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
+                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, output, '\0');
 
                     // Passing true, an empty user password and a null owner password encrypts the
                     // output with 128-bit RC4. Readers can open it without a password, but only
@@ -82,7 +82,7 @@ namespace DeskTAD
                         MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
                         // The bytes are copied only after SignDetached, which closes the stamper
                         // and finishes writing the signed PDF into the memory stream.
-                        buffer = address.ToArray();
+                        buffer = output.ToArray();
                     }
                     catch (Exception ex) when (!(ex is CryptographicException))
                     {
@@ -96,8 +96,8 @@ namespace DeskTAD
                             reader.Close();
                         if (pdfStamper != null)
                             pdfStamper.Close();
-                        if (address != null)
-                            address.Close();
+                        if (output != null)
+                            output.Close();
                     }
                 }
                 catch (CryptographicException)
@@ -126,11 +126,11 @@ namespace DeskTAD
                 {
                     PdfReader reader = new PdfReader(originalFile);
                     // might use FileStream to write the output to a file...
-                    MemoryStream address = new MemoryStream();
+                    MemoryStream output = new MemoryStream();
 
                     // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
-                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
+                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, output, '\0');
 
                     pdfStamper.SetEncryption(true, "", null, PdfWriter.ALLOW_PRINTING | PdfWriter.ALLOW_COPY);
 
@@ -152,7 +152,7 @@ namespace DeskTAD
                         signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
 
                         MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
-                        buffer = address.ToArray();
+                        buffer = output.ToArray();
                     }
                     catch (Exception ex) when (!(ex is CryptographicException))
                     {
@@ -164,8 +164,8 @@ namespace DeskTAD
                             reader.Close();
                         if (pdfStamper != null)
                             pdfStamper.Close();
-                        if (address != null)
-                            address.Close();
+                        if (output != null)
+                            output.Close();
                     }
                 }
                 catch (CryptographicException)
@@ -197,11 +197,11 @@ namespace DeskTAD
                     PdfReader reader = new PdfReader(pdfFile);
                     // FileMode.Create truncates an existing file, so when several certificates are
                     // chosen each pass overwrites the previous output.
-                    FileStream address = new FileStream(outPdfFile, FileMode.Create);
+                    FileStream output = new FileStream(outPdfFile, FileMode.Create);
 
                     // CreateSignature - versão antiga da biblioteca iTextSharp
                     // atualizada para PdfStamper.CreateSignature
-                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, address, '\0');
+                    PdfStamper pdfStamper = PdfStamper.CreateSignature(reader, output, '\0');
 
                     pdfStamper.SetEncryption(true, "", null, PdfWriter.ALLOW_PRINTING | PdfWriter.ALLOW_COPY);
 
@@ -228,7 +228,7 @@ namespace DeskTAD
                     {
                         Console.WriteLine(ex.Message, 1);
                         // The FileStream is closed first, as the file can't be deleted while it is open.
-                        address.Close();
+                        output.Close();
                         File.Delete(outPdfFile);
                     }
                     finally
@@ -237,8 +237,8 @@ namespace DeskTAD
                             reader.Close();
                         if (pdfStamper != null)
                             pdfStamper.Close();
-                        if (address != null)
-                            address.Close();
+                        if (output != null)
+                            output.Close();
                     }
                 }
                 catch (CryptographicException)
